@@ -1,0 +1,7 @@
+using System.Collections.Generic;
+
+
+namespace edu.fensania.cyvetia.auth
+{
+	public class AuthorizationMethodConfigurations : List<AuthorizationMethodConfig> { }
+}

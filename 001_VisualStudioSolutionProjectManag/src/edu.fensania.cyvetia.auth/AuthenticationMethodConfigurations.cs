@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+ 
+namespace edu.fensania.cyvetia.auth
+{
+  public class AuthenticationMethodConfigurations : List<AuthenticationMethodConfig>
+  {
+    public AuthenticationMethodConfigurations()
+    {
+    }
+  }
+}
