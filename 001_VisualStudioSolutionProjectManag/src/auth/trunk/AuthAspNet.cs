@@ -320,7 +320,7 @@ namespace edu.fensania.cyvetia.auth.aspnet
                 Session.Remove(this.rm.GetString("Session_Variable_Name_Current_Authentication_Method_ID"));
                 this.FailureText.Text = "";
                 this.FailureText.Visible = false;
-                this.pageHttpContext.Response.Redirect(FormsAuthentication.DefaultUrl);
+                this.pageHttpContext.Response.Redirect(FormsAuthentication.DefaultUrl, false);
             }
 
 

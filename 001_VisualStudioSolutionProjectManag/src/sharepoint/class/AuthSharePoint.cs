@@ -364,7 +364,7 @@ namespace edu.fensania.cyvetia.auth.sharepoint
                 SPWeb currentWeb = SPContext.Current.Web;
                 if (currentWeb.Url != null)
                 {
-                    this.pageHttpContext.Response.Redirect(currentWeb.Url);
+                    this.pageHttpContext.Response.Redirect(currentWeb.Url, false);
                 }
             }
         }

@@ -1,0 +1,13 @@
+<%@ Page Language="C#" Inherits="edu.fensania.cyvetia.auth.AuthClientUtil" %>
+<!DOCTYPE html>
+<html>
+<head runat="server">
+    <title>Security</title>
+</head>
+<body>
+    <p>User: <span id="UserName"><%= Server.HtmlEncode(getAuthenticatedUser().userName) %></span></p>
+    <p>Membership provider: <span id="MembershipProvider"><%= getSelectedMembershipProvider().Name %></span></p>
+    <p>Role provider: <span id="RoleProvider"><%= getSelectedRoleProvider().Name %></span></p>
+    <p>Roles: <span id="Roles"><%= Server.HtmlEncode(String.Join(", ", getSelectedRoleProvider().GetRolesForUser(User.Identity.Name))) %></span></p>
+</body>
+</html>

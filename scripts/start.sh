@@ -1,0 +1,70 @@
+#!/usr/bin/env bash
+# Builds Security and starts it with its stand-ins, all on 127.0.0.1; installs the Debian packages it needs.
+# Run-time files (logs, pids, certificate, mail pickup folder) go to /tmp/cyvetia-security.
+set -euo pipefail
+ROOT=$(cd "$(dirname "$0")/.." && pwd)
+RUN=/tmp/cyvetia-security
+SITE=$ROOT/001_VisualStudioSolutionProjectManag/src
+
+PACKAGES="curl openssl nginx-light mono-fastcgi-server4 mono-mcs libmono-system-web4.0-cil
+  libmono-system-web-applicationservices4.0-cil libmono-system-web-services4.0-cil libmono-system-data4.0-cil
+  libmono-system-ldap4.0-cil libmono-ldap4.0-cil"
+missing=""
+for package in $PACKAGES; do
+  dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
+done
+if [ -n "$missing" ]; then
+  SUDO=""; [ "$(id -u)" = 0 ] || SUDO=sudo
+  $SUDO apt-get update
+  $SUDO env DEBIAN_FRONTEND=noninteractive apt-get install -y $missing
+fi
+
+"$ROOT/scripts/stop.sh"
+mkdir -p "$RUN/mail" "$RUN/nginx"
+dotnet build "$ROOT/Security.slnx" -nologo -v quiet
+
+wait_for_port() {
+  for _ in $(seq 1 100); do
+    (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
+    sleep 0.2
+  done
+  echo "nothing listens on port $1; see $RUN" >&2
+  return 1
+}
+
+# Web host: nginx (http 8080, https 8443 with a self-signed certificate) in front of fastcgi-mono-server4 (9000).
+[ -f "$RUN/site.crt" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=127.0.0.1" \
+  -keyout "$RUN/site.key" -out "$RUN/site.crt" 2>/dev/null
+cat > "$RUN/nginx.conf" <<CONF
+worker_processes 1;
+pid $RUN/nginx.pid;
+error_log $RUN/nginx-error.log;
+events { worker_connections 64; }
+http {
+  access_log $RUN/nginx-access.log;
+  client_body_temp_path $RUN/nginx; proxy_temp_path $RUN/nginx; fastcgi_temp_path $RUN/nginx;
+  uwsgi_temp_path $RUN/nginx; scgi_temp_path $RUN/nginx;
+  server {
+    listen 127.0.0.1:8080;
+    listen 127.0.0.1:8443 ssl;
+    server_name 127.0.0.1;
+    ssl_certificate $RUN/site.crt;
+    ssl_certificate_key $RUN/site.key;
+    root $SITE;
+    location / {
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+      fastcgi_pass 127.0.0.1:9000;
+    }
+  }
+}
+CONF
+(cd "$SITE" && exec fastcgi-mono-server4 --applications="/:$SITE" --socket=tcp:127.0.0.1:9000 \
+  >"$RUN/fastcgi.log" 2>&1) & echo $! >"$RUN/fastcgi.pid"
+wait_for_port 9000
+nginx -c "$RUN/nginx.conf"
+wait_for_port 8443
+curl -ksf -o /dev/null https://127.0.0.1:8443/Login.aspx || { echo "the login page does not answer; see $RUN" >&2; exit 1; }
+
+echo "Security is running: https://127.0.0.1:8443/Login.aspx (http://127.0.0.1:8080 redirects there)"
