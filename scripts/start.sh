@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds Security and starts it with its stand-ins, all on 127.0.0.1; installs the Debian packages it needs.
-# Run-time files (logs, pids, certificate, mail pickup folder) go to /tmp/cyvetia-security.
+# Run-time files (logs, pids, certificate, mailed messages) go to /tmp/cyvetia-security;
+# database.log there shows the application's error-log rows.
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 RUN=/tmp/cyvetia-security
@@ -8,7 +9,7 @@ SITE=$ROOT/001_VisualStudioSolutionProjectManag/src
 
 PACKAGES="curl openssl nginx-light mono-fastcgi-server4 mono-mcs libmono-system-web4.0-cil
   libmono-system-web-applicationservices4.0-cil libmono-system-web-services4.0-cil libmono-system-data4.0-cil
-  libmono-system-ldap4.0-cil libmono-ldap4.0-cil"
+  libmono-system-ldap4.0-cil libmono-ldap4.0-cil python3-aiosmtpd"
 missing=""
 for package in $PACKAGES; do
   dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
@@ -20,7 +21,8 @@ if [ -n "$missing" ]; then
 fi
 
 "$ROOT/scripts/stop.sh"
-mkdir -p "$RUN/mail" "$RUN/nginx"
+rm -rf "$RUN/mail"
+mkdir -p "$RUN/nginx"
 dotnet build "$ROOT/Security.slnx" -nologo -v quiet
 
 wait_for_port() {
@@ -31,6 +33,16 @@ wait_for_port() {
   echo "nothing listens on port $1; see $RUN" >&2
   return 1
 }
+
+# Application database stand-in (TDS on 1433), seeded with the application users.
+dotnet "$ROOT/stubs/ApplicationDatabase/bin/Debug/net10.0/ApplicationDatabase.dll" 1433 "$ROOT/stubs/ApplicationDatabase/users.json" \
+  >"$RUN/database.log" 2>&1 & echo $! >"$RUN/database.pid"
+wait_for_port 1433
+
+# Mail: Mono's SmtpClient ignores a pickup folder setting, so an SMTP server on 2525 (aiosmtpd) writes
+# each message as a file into the Maildir $RUN/mail (new/).
+aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/mail" >"$RUN/mail.log" 2>&1 & echo $! >"$RUN/mail.pid"
+wait_for_port 2525
 
 # Web host: nginx (http 8080, https 8443 with a self-signed certificate) in front of fastcgi-mono-server4 (9000).
 [ -f "$RUN/site.crt" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=127.0.0.1" \
