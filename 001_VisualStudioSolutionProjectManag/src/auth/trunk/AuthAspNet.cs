@@ -121,6 +121,7 @@ namespace edu.fensania.cyvetia.auth.aspnet
             this.LoginHelpLinkButton.CommandArgument = currentIAuthenticate.configurationProperties[this.rm.GetString("Application_Config_Property_Name_ID")];
             this.PasswordRecoveryLinkButton.CommandArgument = currentIAuthenticate.configurationProperties[this.rm.GetString("Application_Config_Property_Name_ID")];
 
+            this.LoginButton.Command -= new CommandEventHandler(this.proxyWebControl_Command);
             this.LoginButton.Command += new CommandEventHandler(this.proxyWebControl_Command);
             this.LoginButton.CommandName = this.rm.GetString("Application_Command_Name_Login_Request");
             this.LoginButton.CommandArgument = currentIAuthenticate.configurationProperties[this.rm.GetString("Application_Config_Property_Name_ID")];
