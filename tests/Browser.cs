@@ -11,6 +11,7 @@ namespace Security.Tests;
 public sealed class Browser : IDisposable
 {
     public const string Site = "https://127.0.0.1:8443";
+    public const string RunDirectory = "/tmp/cyvetia-security";
 
     private readonly HttpClient http;
 
@@ -61,6 +62,32 @@ public sealed class Browser : IDisposable
     }
 
     public bool Shows(string id) => Regex.IsMatch(Html, "\\sid=\"" + Regex.Escape(id) + "\"");
+
+    /// <summary>Registers an FBA account through the login page's registration form.</summary>
+    public async Task Register(string userName, string password, string email = "someone@cyvetia.fensania.edu")
+    {
+        await Get("/Login.aspx");
+        await ChooseMethod("FBA");
+        await PostBack("RegisterLinkButton");
+        await PostBack(null, new()
+        {
+            ["RegisterUserName"] = userName, ["RegisterPassword"] = password, ["RegisterEmail"] = email,
+            ["RegisterQuestion"] = "Favourite city?", ["RegisterAnswer"] = "Lyon",
+        }, "RegisterCreateUser");
+    }
+
+    /// <summary>Logs in on the login page the browser is on, choosing the method first when the page lists several.</summary>
+    public async Task LogIn(string method, string userName, string password)
+    {
+        await ChooseMethod(method);
+        await PostBack(null, new() { ["UserName"] = userName, ["Password"] = password }, "LoginButton");
+    }
+
+    public async Task ChooseMethod(string method)
+    {
+        if (Shows("LoginTypeSelectionPanel"))
+            await PostBack(method);
+    }
 
     private async Task Send(HttpRequestMessage request)
     {
