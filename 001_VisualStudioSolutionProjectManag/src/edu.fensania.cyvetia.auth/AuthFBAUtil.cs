@@ -87,7 +87,7 @@ internal class AuthFBAUtil : Page
       {
 
         XmlSerializer xmlSerializer = new XmlSerializer(typeof(AuthConfig));
-        fileStream = new FileStream(authConfigurationFilePathAndName, FileMode.Open);
+        fileStream = new FileStream(authConfigurationFilePathAndName, FileMode.Open, FileAccess.Read);
         authConfig = (AuthConfig) xmlSerializer.Deserialize(fileStream);
         fileStream.Close();
         
