@@ -9,7 +9,7 @@ SITE=$ROOT/001_VisualStudioSolutionProjectManag/src
 
 PACKAGES="curl openssl nginx-light mono-fastcgi-server4 mono-mcs libmono-system-web4.0-cil
   libmono-system-web-applicationservices4.0-cil libmono-system-web-services4.0-cil libmono-system-data4.0-cil
-  libmono-system-ldap4.0-cil libmono-ldap4.0-cil python3-aiosmtpd"
+  libmono-system-ldap4.0-cil libmono-ldap4.0-cil python3-aiosmtpd slapd ldap-utils"
 missing=""
 for package in $PACKAGES; do
   dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
@@ -38,6 +38,25 @@ wait_for_port() {
 dotnet "$ROOT/stubs/ApplicationDatabase/bin/Debug/net10.0/ApplicationDatabase.dll" 1433 "$ROOT/stubs/ApplicationDatabase/users.json" \
   >"$RUN/database.log" 2>&1 & echo $! >"$RUN/database.pid"
 wait_for_port 1433
+
+# Directory stand-in for Active Directory: slapd on 3890 with its own config and a fresh database from the LDIF.
+rm -rf "$RUN/ldap"
+mkdir -p "$RUN/ldap"
+cat > "$RUN/slapd.conf" <<CONF
+include $ROOT/stubs/directory/directory.schema
+modulepath /usr/lib/ldap
+moduleload back_mdb
+pidfile $RUN/slapd.pid
+database mdb
+suffix "dc=cyvetia,dc=fensania,dc=edu"
+rootdn "cn=admin,dc=cyvetia,dc=fensania,dc=edu"
+directory $RUN/ldap
+access to attrs=userPassword by anonymous auth by self read by * none
+access to * by * read
+CONF
+slapadd -f "$RUN/slapd.conf" -l "$ROOT/stubs/directory/directory.ldif"
+slapd -f "$RUN/slapd.conf" -h ldap://127.0.0.1:3890/
+wait_for_port 3890
 
 # Mail: Mono's SmtpClient ignores a pickup folder setting, so an SMTP server on 2525 (aiosmtpd) writes
 # each message as a file into the Maildir $RUN/mail (new/).
