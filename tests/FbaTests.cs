@@ -18,7 +18,7 @@ public class FbaTests
         using var browser = new Browser();
 
         await browser.Register(userName, "Register#2026");
-        Assert.True(browser.Shows("LoginFormPanel"));
+        Assert.True(browser.Shows("LoginTypeSelectionPanel"));
         Assert.False(browser.Shows("FailureText"));
 
         await browser.Register(userName, "Register#2026");
@@ -60,6 +60,7 @@ public class FbaTests
         Assert.Equal("mgarcia", browser.Text("UserName"));
         Assert.Equal("FBAMembershipProvider", browser.Text("MembershipProvider"));
         Assert.Equal("FBARoleProvider", browser.Text("RoleProvider"));
+        Assert.Equal("mgarcia", browser.Text("Identity"));
         Assert.Equal("Staff, Visitors", browser.Text("Roles"));
         Assert.Equal("Maria | Garcia | Garcia, Mia | mgarcia@cyvetia.fensania.edu", browser.Text("Profile"));
         Assert.Contains(File.ReadLines(Path.Combine(Browser.RunDirectory, "database.log")), line => line.EndsWith(" mgarcia: Processed user without error"));
@@ -73,10 +74,12 @@ public class FbaTests
         using var browser = new Browser();
         await browser.Register(userName, "Forgot#2026", email);
 
-        // Each step of the control posts back, and the page then shows the login form again:
-        // the recovery link brings the control back at its next step.
+        // Each step of the control posts back, and the page then shows the list of methods again:
+        // choosing the method and the recovery link brings the control back at its next step.
+        await browser.ChooseMethod("FBA");
         await browser.PostBack("PasswordRecoveryLinkButton");
         await browser.PostBack(null, new() { ["LostPasswordRecovery$ctl00$UserName"] = userName }, "LostPasswordRecovery$ctl00$SubmitButton");
+        await browser.ChooseMethod("FBA");
         await browser.PostBack("PasswordRecoveryLinkButton");
         Assert.Contains("Favourite city?", browser.Html);
         await browser.PostBack(null, new() { ["LostPasswordRecovery$ctl01$Answer"] = "Lyon" }, "LostPasswordRecovery$ctl01$SubmitButton");
@@ -101,6 +104,7 @@ public class FbaTests
 
         await browser.PostBack("PasswordRecoveryLinkButton");
         await browser.PostBack(null, new() { ["LostPasswordRecovery$ctl00$UserName"] = NewName("nobody") }, "LostPasswordRecovery$ctl00$SubmitButton");
+        await browser.ChooseMethod("FBA");
         await browser.PostBack("PasswordRecoveryLinkButton");
 
         Assert.Contains("We were unable to access your information. Please try again.", browser.Html);

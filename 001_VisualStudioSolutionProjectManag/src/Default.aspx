@@ -9,6 +9,6 @@
     <p>Membership provider: <span id="MembershipProvider"><%= getSelectedMembershipProvider().Name %></span></p>
     <p>Role provider: <span id="RoleProvider"><%= getSelectedRoleProvider().Name %></span></p>
     <p>Profile: <span id="Profile"><%= Server.HtmlEncode(String.Join(" | ", new string[] { (string)Context.Profile["FirstName"], (string)Context.Profile["LastName"], (string)Context.Profile["PreferredName"], (string)Context.Profile["WorkEmail"] })) %></span></p>
-    <p>Roles: <span id="Roles"><%= Server.HtmlEncode(String.Join(", ", getSelectedRoleProvider().GetRolesForUser(User.Identity.Name))) %></span></p>
+    <p>Roles of <span id="Identity"><%= Server.HtmlEncode(User.Identity.Name) %></span>: <span id="Roles"><%= Server.HtmlEncode(String.Join(", ", getSelectedRoleProvider().GetRolesForUser(User.Identity.Name))) %></span></p>
 </body>
 </html>
