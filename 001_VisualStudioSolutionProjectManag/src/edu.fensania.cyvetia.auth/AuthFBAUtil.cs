@@ -298,11 +298,11 @@ internal class AuthFBAUtil : Page
           Session.Add(rm.GetString("Session_Variable_Name_Original_Request_Query_String"), originalUserQueryString);
 
           // redirect to CAS login service
-          HttpContext.Current.Response.Redirect(CASLoginUrl);
+          HttpContext.Current.Response.Redirect(CASLoginUrl, false);
         }
         finally
         {
-          HttpContext.Current.Response.End();
+          HttpContext.Current.ApplicationInstance.CompleteRequest();
         }
       }
       // CAS ticket sent by CAS wasn't null, so now we will evaluate the ticket with the CAS server
