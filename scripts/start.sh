@@ -58,6 +58,11 @@ slapadd -f "$RUN/slapd.conf" -l "$ROOT/stubs/directory/directory.ldif"
 slapd -f "$RUN/slapd.conf" -h ldap://127.0.0.1:3890/
 wait_for_port 3890
 
+# CAS server stand-in on 8088; its users are the directory's.
+dotnet "$ROOT/stubs/Cas/bin/Debug/net10.0/Cas.dll" http://127.0.0.1:8088/cas/ ldap://127.0.0.1:3890 \
+  ou=Users,dc=cyvetia,dc=fensania,dc=edu >"$RUN/cas.log" 2>&1 & echo $! >"$RUN/cas.pid"
+wait_for_port 8088
+
 # Mail: Mono's SmtpClient ignores a pickup folder setting, so an SMTP server on 2525 (aiosmtpd) writes
 # each message as a file into the Maildir $RUN/mail (new/).
 aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/mail" >"$RUN/mail.log" 2>&1 & echo $! >"$RUN/mail.pid"
