@@ -68,7 +68,21 @@ wait_for_port 8088
 aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/mail" >"$RUN/mail.log" 2>&1 & echo $! >"$RUN/mail.pid"
 wait_for_port 2525
 
-# Web host: nginx (http 8080, https 8443 with a self-signed certificate) in front of fastcgi-mono-server4 (9000).
+# SharePoint site stand-in, laid out as a SharePoint solution deployment would: the main code's login page, settings
+# (ApplicationType SharePoint), auth config and assemblies, the web parts' assembly, the admin user controls under
+# the web parts' class resource path, and the stand-in's web-part page.
+SP=$RUN/sharepoint
+rm -rf "$SP"
+mkdir -p "$SP/bin" "$SP/App_Data" "$SP/wpresources/edu.fensania.cyvetia.auth.FBAAdmin" "$RUN/eventlog"
+cp "$SITE"/bin/*.dll "$ROOT"/002_FBAAdminWebpart/src/FBAAdminWebpart/FBAAdminWebpart/bin/Debug/net48/edu.fensania.cyvetia.auth.FBAAdmin.dll "$SP/bin/"
+cp "$SITE/Login.aspx" "$ROOT/stubs/sharepoint/Default.aspx" "$SP/"
+cp "$SITE/App_Data/AuthConfig.xml" "$SP/App_Data/"
+cp "$SITE"/FBAProcess*.ascx "$SP/wpresources/edu.fensania.cyvetia.auth.FBAAdmin/"
+sed -e 's/key="ApplicationType" value="AspNet"/key="ApplicationType" value="SharePoint"/' \
+  -e 's/key="SecurePort" value="8443"/key="SecurePort" value="8444"/' "$SITE/web.config" >"$SP/web.config"
+
+# Web host: nginx in front of fastcgi-mono-server4: the site on http 8080 and https 8443 (fastcgi 9000), the
+# SharePoint site on http 8081 and https 8444 (fastcgi 9001); the certificate is self-signed.
 [ -f "$RUN/site.crt" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=127.0.0.1" \
   -keyout "$RUN/site.key" -out "$RUN/site.crt" 2>/dev/null
 cat > "$RUN/nginx.conf" <<CONF
@@ -94,13 +108,33 @@ http {
       fastcgi_pass 127.0.0.1:9000;
     }
   }
+  server {
+    listen 127.0.0.1:8081;
+    listen 127.0.0.1:8444 ssl;
+    server_name 127.0.0.1;
+    ssl_certificate $RUN/site.crt;
+    ssl_certificate_key $RUN/site.key;
+    root $SP;
+    location / {
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+      fastcgi_pass 127.0.0.1:9001;
+    }
+  }
 }
 CONF
 (cd "$SITE" && exec fastcgi-mono-server4 --applications="/:$SITE" --socket=tcp:127.0.0.1:9000 \
   >"$RUN/fastcgi.log" 2>&1) & echo $! >"$RUN/fastcgi.pid"
+(cd "$SP" && MONO_EVENTLOG_TYPE="local:$RUN/eventlog" exec fastcgi-mono-server4 --applications="/:$SP" \
+  --socket=tcp:127.0.0.1:9001 >"$RUN/sharepoint.log" 2>&1) & echo $! >"$RUN/sharepoint.pid"
 wait_for_port 9000
+wait_for_port 9001
 nginx -c "$RUN/nginx.conf"
-wait_for_port 8443
-curl -ksf -o /dev/null https://127.0.0.1:8443/Login.aspx || { echo "the login page does not answer; see $RUN" >&2; exit 1; }
+wait_for_port 8444
+for login in https://127.0.0.1:8443/Login.aspx https://127.0.0.1:8444/Login.aspx; do
+  curl -ksf -o /dev/null "$login" || { echo "$login does not answer; see $RUN" >&2; exit 1; }
+done
 
 echo "Security is running: https://127.0.0.1:8443/Login.aspx (http://127.0.0.1:8080 redirects there)"
+echo "SharePoint site stand-in with the admin web parts: https://127.0.0.1:8444/Default.aspx"
