@@ -2,7 +2,9 @@
 // NotImplementedException). Configured like the real one: connectionStringName names an LDAP:// connection string
 // (the container of the user accounts) and attributeMapUsername the attribute that holds the user name.
 // It implements what the Security code calls: ValidateUser binds to the directory as the user, GetUser reads
-// the account. Everything else is not supported.
+// the account. Everything else is not supported. Like the Security code, it does not close its directory entries and
+// searchers: on Mono, closing one shuts its LDAP connection under the connection's reader thread, whose unhandled
+// ObjectDisposedException can end the whole web server process.
 using System;
 using System.Collections.Specialized;
 using System.Configuration;
@@ -46,10 +48,7 @@ namespace DirectoryMembership
             }
             try
             {
-                using (DirectoryEntry entry = new DirectoryEntry(this.connectionString, account.Path.Substring(account.Path.LastIndexOf('/') + 1), password, AuthenticationTypes.None))
-                {
-                    entry.RefreshCache();
-                }
+                new DirectoryEntry(this.connectionString, account.Path.Substring(account.Path.LastIndexOf('/') + 1), password, AuthenticationTypes.None).RefreshCache();
                 return true;
             }
             catch (Exception)
@@ -79,13 +78,10 @@ namespace DirectoryMembership
             }
             try
             {
-                using (DirectoryEntry container = new DirectoryEntry(this.connectionString))
-                using (DirectorySearcher searcher = new DirectorySearcher(container))
-                {
-                    searcher.Filter = "(&(objectClass=user)(" + this.attributeMapUsername + "=" + Escape(username) + "))";
-                    searcher.SearchScope = SearchScope.Subtree;
-                    return searcher.FindOne();
-                }
+                DirectorySearcher searcher = new DirectorySearcher(new DirectoryEntry(this.connectionString));
+                searcher.Filter = "(&(objectClass=user)(" + this.attributeMapUsername + "=" + Escape(username) + "))";
+                searcher.SearchScope = SearchScope.Subtree;
+                return searcher.FindOne();
             }
             catch (Exception ex)
             {
