@@ -27,6 +27,7 @@
 <!DOCTYPE html>
 <html>
 <head runat="server">
+    <meta charset="utf-8" />
     <title>Security administration</title>
 </head>
 <body>
