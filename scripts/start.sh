@@ -83,6 +83,24 @@ sed -e 's/key="ApplicationType" value="AspNet"/key="ApplicationType" value="Shar
 
 # Web host: nginx in front of fastcgi-mono-server4: the site on http 8080 and https 8443 (fastcgi 9000), the
 # SharePoint site on http 8081 and https 8444 (fastcgi 9001); the certificate is self-signed.
+server() { # <http port> <https port> <web root> <fastcgi port>
+  cat <<CONF
+  server {
+    listen 127.0.0.1:$1;
+    listen 127.0.0.1:$2 ssl;
+    server_name 127.0.0.1;
+    ssl_certificate $RUN/site.crt;
+    ssl_certificate_key $RUN/site.key;
+    root $3;
+    location / {
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+      fastcgi_pass 127.0.0.1:$4;
+    }
+  }
+CONF
+}
 [ -f "$RUN/site.crt" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=127.0.0.1" \
   -keyout "$RUN/site.key" -out "$RUN/site.crt" 2>/dev/null
 cat > "$RUN/nginx.conf" <<CONF
@@ -94,34 +112,8 @@ http {
   access_log $RUN/nginx-access.log;
   client_body_temp_path $RUN/nginx; proxy_temp_path $RUN/nginx; fastcgi_temp_path $RUN/nginx;
   uwsgi_temp_path $RUN/nginx; scgi_temp_path $RUN/nginx;
-  server {
-    listen 127.0.0.1:8080;
-    listen 127.0.0.1:8443 ssl;
-    server_name 127.0.0.1;
-    ssl_certificate $RUN/site.crt;
-    ssl_certificate_key $RUN/site.key;
-    root $SITE;
-    location / {
-      include /etc/nginx/fastcgi_params;
-      fastcgi_param PATH_INFO "";
-      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
-      fastcgi_pass 127.0.0.1:9000;
-    }
-  }
-  server {
-    listen 127.0.0.1:8081;
-    listen 127.0.0.1:8444 ssl;
-    server_name 127.0.0.1;
-    ssl_certificate $RUN/site.crt;
-    ssl_certificate_key $RUN/site.key;
-    root $SP;
-    location / {
-      include /etc/nginx/fastcgi_params;
-      fastcgi_param PATH_INFO "";
-      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
-      fastcgi_pass 127.0.0.1:9001;
-    }
-  }
+$(server 8080 8443 "$SITE" 9000)
+$(server 8081 8444 "$SP" 9001)
 }
 CONF
 (cd "$SITE" && exec fastcgi-mono-server4 --applications="/:$SITE" --socket=tcp:127.0.0.1:9000 \

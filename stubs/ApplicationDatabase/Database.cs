@@ -206,8 +206,8 @@ namespace ApplicationDatabase
         private int GetUserByName(ProcedureResult result, Dictionary<string, Parameter> p)
         {
             User user = this.FindUser(S(p, "@ApplicationName"), S(p, "@UserName"));
-            Member member;
-            if (user == null || !this.members.TryGetValue(user.UserId, out member))
+            Member member = this.FindMember(user);
+            if (member == null)
             {
                 return -1;
             }
@@ -227,8 +227,8 @@ namespace ApplicationDatabase
         private int GetPasswordWithFormat(ProcedureResult result, Dictionary<string, Parameter> p)
         {
             User user = this.FindUser(S(p, "@ApplicationName"), S(p, "@UserName"));
-            Member member;
-            if (user == null || !this.members.TryGetValue(user.UserId, out member))
+            Member member = this.FindMember(user);
+            if (member == null)
             {
                 return 1;
             }
@@ -251,8 +251,8 @@ namespace ApplicationDatabase
         private int UpdateUserInfo(Dictionary<string, Parameter> p)
         {
             User user = this.FindUser(S(p, "@ApplicationName"), S(p, "@UserName"));
-            Member member;
-            if (user == null || !this.members.TryGetValue(user.UserId, out member))
+            Member member = this.FindMember(user);
+            if (member == null)
             {
                 return 1;
             }
@@ -281,8 +281,8 @@ namespace ApplicationDatabase
         {
             Guid applicationId = this.Application(S(p, "@ApplicationName"));
             User user = this.FindUser(applicationId, S(p, "@UserName"));
-            Member member;
-            if (user == null || !this.members.TryGetValue(user.UserId, out member))
+            Member member = this.FindMember(user);
+            if (member == null)
             {
                 return 1;
             }
@@ -302,8 +302,8 @@ namespace ApplicationDatabase
         private int ResetPassword(Dictionary<string, Parameter> p)
         {
             User user = this.FindUser(S(p, "@ApplicationName"), S(p, "@UserName"));
-            Member member;
-            if (user == null || !this.members.TryGetValue(user.UserId, out member))
+            Member member = this.FindMember(user);
+            if (member == null)
             {
                 return 1;
             }
@@ -514,6 +514,12 @@ namespace ApplicationDatabase
         private User FindUser(Guid applicationId, string userName)
         {
             return this.users.FirstOrDefault(u => u.ApplicationId == applicationId && Same(u.UserName, userName));
+        }
+
+        private Member FindMember(User user)
+        {
+            Member member;
+            return user != null && this.members.TryGetValue(user.UserId, out member) ? member : null;
         }
 
         private User AddUser(Guid applicationId, string userName, Guid userId, DateTime now)
