@@ -6,6 +6,7 @@ using Xunit;
 namespace Security.Tests;
 
 /// <summary>The SharePoint site stand-in on 8444: its login page (AuthSharePoint) and the web-part page with the admin controls.</summary>
+[Collection(Browser.DirectoryAccounts)]
 public class AdminTests
 {
     private const string WebPartPage = "https://127.0.0.1:8444/Default.aspx";

@@ -13,6 +13,12 @@ public sealed class Browser : IDisposable
     public const string Site = "https://127.0.0.1:8443";
     public const string RunDirectory = "/tmp/cyvetia-security";
 
+    /// <summary>
+    /// The test classes that sign in directory users run one at a time: signing a domain user in re-creates its FBA
+    /// account and revokes and re-adds its roles, so a second login of the same user at once sees them half done.
+    /// </summary>
+    public const string DirectoryAccounts = "Directory accounts";
+
     private readonly HttpClient http;
 
     public Browser()

@@ -6,6 +6,7 @@ using Xunit;
 namespace Security.Tests;
 
 /// <summary>The CAS round trip through the CAS server stand-in on 127.0.0.1:8088, whose users are the directory's.</summary>
+[Collection(Browser.DirectoryAccounts)]
 public class CasTests
 {
     /// <summary>Chooses CAS on the login page, which sends the browser to the CAS sign-in, and signs in there.</summary>

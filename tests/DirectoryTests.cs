@@ -4,6 +4,7 @@ using Xunit;
 namespace Security.Tests;
 
 /// <summary>Active Directory login against the directory stand-in (see stubs/directory/directory.ldif).</summary>
+[Collection(Browser.DirectoryAccounts)]
 public class DirectoryTests
 {
     private static async Task<Browser> LogIn(string userName, string password, string page = "/Default.aspx")
