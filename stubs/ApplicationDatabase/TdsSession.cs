@@ -248,32 +248,20 @@ namespace ApplicationDatabase
                         }
                         if (type == 0x6F)
                         {
-                            return length == 8
-                                ? SqlEpoch.AddDays(BitConverter.ToInt32(data, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(data, 4) * 10 / 3.0))
-                                : SqlEpoch.AddDays(BitConverter.ToUInt16(data, 0)).AddMinutes(BitConverter.ToUInt16(data, 2));
+                            return SqlEpoch.AddDays(BitConverter.ToInt32(data, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(data, 4) * 10 / 3.0));
                         }
-                        return length == 8 ? (object)BitConverter.ToInt64(data, 0) : length == 4 ? BitConverter.ToInt32(data, 0)
-                            : length == 2 ? BitConverter.ToInt16(data, 0) : (int)data[0];
+                        return BitConverter.ToInt32(data, 0);
                     }
                 case 0xE7: // NVARCHAR
-                case 0xEF: // NCHAR
-                case 0xA7: // BIGVARCHAR
-                case 0xAF: // BIGCHAR
                 case 0xA5: // BIGVARBINARY
-                case 0xAD: // BIGBINARY
                     {
                         int maxLength = reader.UInt16();
-                        bool text = type != 0xA5 && type != 0xAD;
-                        if (text)
+                        if (type == 0xE7)
                         {
                             reader.Skip(5);
                         }
                         byte[] data = maxLength == 0xFFFF ? reader.Plp() : reader.ShortBytes();
-                        if (data == null || !text)
-                        {
-                            return data;
-                        }
-                        return type == 0xE7 || type == 0xEF ? Encoding.Unicode.GetString(data) : Encoding.Latin1.GetString(data);
+                        return data == null || type == 0xA5 ? (object)data : Encoding.Unicode.GetString(data);
                     }
                 default:
                     throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not supported by this stand-in.");
