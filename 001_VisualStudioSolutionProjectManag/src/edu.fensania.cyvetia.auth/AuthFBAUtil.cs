@@ -365,16 +365,23 @@ internal class AuthFBAUtil : Page
                                              String activeDirectorySchemaClassNameGroup,
                                              String activeDirectoryAttributeMember,
                                              String activeDirectorySchemaClassNameUser,
-                                             String activeDirectoryAttributeObjectClass
+                                             String activeDirectoryAttributeObjectClass,
+                                             HashSet<String> searchedGroupDistinguishedNames = null
                                            )
   {
     // function logic
     // attempt authorization based on passed in user and activeDirectoryAuthorizationGroupDistinguishedName
     // if it valifies we're done
     // if not, call this method for each nested group of the passed in group
+    // a group already visited by this recursion is not searched again, so groups nested in a cycle end the recursion
 
     try
     {
+      if (searchedGroupDistinguishedNames == null)
+        searchedGroupDistinguishedNames = new HashSet<String>(StringComparer.OrdinalIgnoreCase);
+      if (!searchedGroupDistinguishedNames.Add(activeDirectoryAuthorizationGroupDistinguishedName))
+        return false;
+
       // first check if user has opermissions in the passed in group
       if (adAuthorizeUserInGroup (userName,
                                   activeDirectoryAuthorizationGroupDistinguishedName,      
@@ -495,7 +502,8 @@ internal class AuthFBAUtil : Page
                                             activeDirectorySchemaClassNameGroup,
                                             activeDirectoryAttributeMember,
                                             activeDirectorySchemaClassNameUser,
-                                            activeDirectoryAttributeObjectClass
+                                            activeDirectoryAttributeObjectClass,
+                                            searchedGroupDistinguishedNames
                                           )
            )
            {
