@@ -413,7 +413,7 @@ internal class AuthFBAUtil : Page
         
       // set the filter for the search algorrithm: passed in activeDirectoryAuthorizationGroupDistinguishedName and class type group
       // filter looks like: "(&(" + activeDirectoryAttributeDistinguishedName + "=" + activeDirectoryAuthorizationGroupDistinguishedName + ")(objectClass=group))";
-      adSearcher.Filter = "(&(" + activeDirectoryAttributeDistinguishedName + "=" + activeDirectoryAuthorizationGroupDistinguishedName + ")(" + activeDirectoryAttributeObjectClass + "=" + activeDirectorySchemaClassNameGroup + "))";
+      adSearcher.Filter = "(&(" + activeDirectoryAttributeDistinguishedName + "=" + escapeLdapFilterValue(activeDirectoryAuthorizationGroupDistinguishedName) + ")(" + activeDirectoryAttributeObjectClass + "=" + activeDirectorySchemaClassNameGroup + "))";
       
       // set the search attribute properties - the value of this attribte is compares to the seacrh filter
       adSearcher.PropertiesToLoad.Add(activeDirectoryAttributeMember);
@@ -476,7 +476,7 @@ internal class AuthFBAUtil : Page
         
         // set the filter for the search algorrithm: members AD object found in current group with class type group
         // filter looks like: "(&(" + activeDirectoryAttributeDistinguishedName + "=" + adAttributeMember + ")(objectClass=group))";
-        nestedADSearcher.Filter = "(&(" + activeDirectoryAttributeDistinguishedName + "=" + adAttributeMember + ")(" + activeDirectoryAttributeObjectClass + "=" + activeDirectorySchemaClassNameGroup + "))";
+        nestedADSearcher.Filter = "(&(" + activeDirectoryAttributeDistinguishedName + "=" + escapeLdapFilterValue(adAttributeMember) + ")(" + activeDirectoryAttributeObjectClass + "=" + activeDirectorySchemaClassNameGroup + "))";
       
         // set the search attribute properties - the value of this attribte is compares to the search filter
         // we are not comparing anything at this point, so just pick an atribute; in this case, the name attribute
