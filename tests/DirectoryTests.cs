@@ -51,6 +51,18 @@ public class DirectoryTests
     }
 
     [Fact]
+    public async Task AGroupWithACommaInItsNameGivesItsRoleAndGroupsNestedInACycleEndTheSearch()
+    {
+        // rvega is in Staff, Evening, a member of Security Staff; the search for Admins goes through Reviewers and
+        // Auditors, which are members of each other.
+        using var browser = await LogIn("rvega", "Vega#2026");
+
+        Assert.Equal("/Default.aspx", browser.Url.AbsolutePath);
+        Assert.Equal(@"CYVETIA\rvega", browser.Text("Identity"));
+        Assert.Equal("Staff", browser.Text("Roles"));
+    }
+
+    [Fact]
     public async Task WrongPasswordOrUnknownUserShowsTheError()
     {
         using var wrongPassword = await LogIn("jdoe", "not-the-password");
