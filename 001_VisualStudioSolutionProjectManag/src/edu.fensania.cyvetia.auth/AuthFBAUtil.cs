@@ -419,7 +419,7 @@ internal class AuthFBAUtil : Page
       adSearcher.PropertiesToLoad.Add(activeDirectoryAttributeMember);
 
       // perform the search
-      SearchResultCollection adSearchResultCollection = adSearcher.FindAll();
+      using (SearchResultCollection adSearchResultCollection = adSearcher.FindAll())
       
       // check the attribute values in all returned active directory object 
       // (should only be one) to see if it has the passed in authorized user as one of the member object names/values
@@ -483,7 +483,7 @@ internal class AuthFBAUtil : Page
         nestedADSearcher.PropertiesToLoad.Add(activeDirectoryAttributeDistinguishedName);
 
         // perform the search
-        SearchResultCollection nestedADSerachResultCollection = nestedADSearcher.FindAll();
+        using (SearchResultCollection nestedADSerachResultCollection = nestedADSearcher.FindAll())
         
         // loop through all nested object founds; there should be only one!
         foreach (SearchResult nestedObjectResultItem in nestedADSerachResultCollection) {
@@ -599,7 +599,7 @@ internal class AuthFBAUtil : Page
       adSearcher.PropertiesToLoad.Add(activeDirectoryAttributeMemberOf);
 
       // perform the search
-      SearchResultCollection adSearchResultCollection = adSearcher.FindAll();
+      using (SearchResultCollection adSearchResultCollection = adSearcher.FindAll())
         
       // check the attribute values in all returned active directory object 
       // (should only be one) to see if it has the passed in authorization group
@@ -679,6 +679,7 @@ internal class AuthFBAUtil : Page
       if (string.Compare(adObject.SchemaClassName, rm.GetString("Application_Active_Directory_Schema_Class_Name_User")) == 0)
         results.Add(adObject);
     }
+    activeDirectoryResults.Dispose();
     
     if (results.Count > 1) {
       throw new Exception ( "A total of '"
