@@ -177,7 +177,8 @@ internal class AuthFBAUtil : Page
       }
 
       // add the authorization implemenation to the collection
-      iAuthorizeCollection.Add(iAuthorizeImplementation);
+      if (iAuthorizeImplementation != null)
+        iAuthorizeCollection.Add(iAuthorizeImplementation);
     }
 
     // instantiate all configured authentication objects
