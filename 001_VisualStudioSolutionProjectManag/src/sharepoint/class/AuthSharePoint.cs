@@ -362,8 +362,8 @@ namespace edu.fensania.cyvetia.auth.sharepoint
                 this.Session.Remove(this.rm.GetString("Session_Variable_Name_Current_Authentication_Method_ID"));
                 this.FailureText.Text = "";
                 this.FailureText.Visible = false;
-                SPWeb currentWeb = SPContext.Current.Web;
-                if (currentWeb.Url != null)
+                SPWeb currentWeb = SPContext.Current != null ? SPContext.Current.Web : null;
+                if (currentWeb != null && currentWeb.Url != null)
                 {
                     this.pageHttpContext.Response.Redirect(currentWeb.Url, false);
                 }
