@@ -125,6 +125,7 @@ namespace edu.fensania.cyvetia.auth
             catch (Exception ex)
             {
                 this.authFBAUtil.logError(currentUser, ex.Message);
+                throw new Exception("Error while processing user: " + ex.Message);
             }            
         }
 
