@@ -180,9 +180,9 @@ namespace edu.fensania.cyvetia.auth
                                 {
                                     foreach (string value in originalQueryString.GetValues(key))
                                     {
-                                        if (!Server.UrlEncode(key).Equals("ReturnUrl"))
+                                        if (!"ReturnUrl".Equals(Server.UrlEncode(key)))
                                         {
-                                            queryString = queryString + Server.UrlEncode(key) + "=" + Server.UrlEncode(value) + "&";
+                                            queryString = queryString + (key != null ? Server.UrlEncode(key) + "=" : "") + Server.UrlEncode(value) + "&";
                                         }
                                     }
                                 }
