@@ -413,7 +413,7 @@ internal class AuthFBAUtil : Page
       adSearcher.SearchScope = SearchScope.Subtree;
         
       // set the filter for the search algorrithm: passed in activeDirectoryAuthorizationGroupDistinguishedName and class type group
-      // filter looks like: "(&(" + activeDirectoryAttributeDistinguishedName + "=" + activeDirectoryAuthorizationGroupDistinguishedName + ")(objectClass=group))";
+      // filter looks like: "(&(" + activeDirectoryAttributeDistinguishedName + "=" + escapeLdapFilterValue(activeDirectoryAuthorizationGroupDistinguishedName) + ")(objectClass=group))";
       adSearcher.Filter = "(&(" + activeDirectoryAttributeDistinguishedName + "=" + escapeLdapFilterValue(activeDirectoryAuthorizationGroupDistinguishedName) + ")(" + activeDirectoryAttributeObjectClass + "=" + activeDirectorySchemaClassNameGroup + "))";
       
       // set the search attribute properties - the value of this attribte is compares to the seacrh filter
@@ -476,7 +476,7 @@ internal class AuthFBAUtil : Page
         nestedADSearcher.SearchScope = SearchScope.Subtree;
         
         // set the filter for the search algorrithm: members AD object found in current group with class type group
-        // filter looks like: "(&(" + activeDirectoryAttributeDistinguishedName + "=" + adAttributeMember + ")(objectClass=group))";
+        // filter looks like: "(&(" + activeDirectoryAttributeDistinguishedName + "=" + escapeLdapFilterValue(adAttributeMember) + ")(objectClass=group))";
         nestedADSearcher.Filter = "(&(" + activeDirectoryAttributeDistinguishedName + "=" + escapeLdapFilterValue(adAttributeMember) + ")(" + activeDirectoryAttributeObjectClass + "=" + activeDirectorySchemaClassNameGroup + "))";
       
         // set the search attribute properties - the value of this attribte is compares to the search filter
