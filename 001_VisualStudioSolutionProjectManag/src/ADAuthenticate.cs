@@ -147,12 +147,12 @@ namespace edu.fensania.cyvetia.auth
             {
                 processLoginError();
             }
-            String applicationName = null;
+            String exceptionMessage = null;
             authorizationImplementation.authenticationImplementation = this;
-            authorizationImplementation.processAuthorization(this, currentUser, ref applicationName);
-            if (applicationName != null && !applicationName.Equals (string.Empty))
+            authorizationImplementation.processAuthorization(this, currentUser, ref exceptionMessage);
+            if (exceptionMessage != null && !exceptionMessage.Equals (string.Empty))
             {
-                FailureText.Text = applicationName;
+                FailureText.Text = exceptionMessage;
                 FailureText.Visible = true;
             }
             return isAuthenticated;
