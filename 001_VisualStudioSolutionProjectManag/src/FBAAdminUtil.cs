@@ -35,12 +35,12 @@ namespace edu.fensania.cyvetia.auth
         {
             try
             {                  
-                bool onlyOneAuthenticationImplementation = false;
+                bool authenticationImplementationFound = false;
                 foreach (IAuthenticate iAuthenticate in this.iAuthenticateCollection)
                 {
                     if (currentUser.authenticationImplementationID == iAuthenticate.configurationProperties[this.rm.GetString("Application_Config_Property_Name_ID")])
                     {
-                        onlyOneAuthenticationImplementation = true;
+                        authenticationImplementationFound = true;
                         iAuthenticate.authorizationImplementation.authenticationImplementation = iAuthenticate;
 
                         MembershipUser fbaMembershipUser = null;
@@ -91,7 +91,7 @@ namespace edu.fensania.cyvetia.auth
                         break;
                     }
                 }
-                if (!onlyOneAuthenticationImplementation)
+                if (!authenticationImplementationFound)
                 {
                     throw new Exception("Invalid authentication implementation ID");
                 }
