@@ -400,11 +400,10 @@ internal class AuthFBAUtil : Page
       }
       
       // bind to top level of local AD so we can bind to lower level and perform recursion
-      DirectoryEntry topLevelCurrentADDirectoryEntry = new DirectoryEntry();
-      topLevelCurrentADDirectoryEntry = bindToObjectByPath( activeDirectoryBindPath,
-                                                            activeDirectoryUserName,
-                                                            activeDirectoryPassword
-                                                          );
+      DirectoryEntry topLevelCurrentADDirectoryEntry = bindToObjectByPath( activeDirectoryBindPath,
+                                                                           activeDirectoryUserName,
+                                                                           activeDirectoryPassword
+                                                                         );
       
       // initialize the search object
       DirectorySearcher adSearcher = new DirectorySearcher(topLevelCurrentADDirectoryEntry);
@@ -577,11 +576,10 @@ internal class AuthFBAUtil : Page
 
       // obtain a directory entry object the represents the node in the AD 
       // to bind to before executing the search
-      DirectoryEntry activeDirectorybindEntry = new DirectoryEntry();
-      activeDirectorybindEntry = bindToObjectByPath( activeDirectoryBindPath,
-                                                     activeDirectoryUserName,
-                                                     activeDirectoryPassword
-                                                   );
+      DirectoryEntry activeDirectorybindEntry = bindToObjectByPath( activeDirectoryBindPath,
+                                                                    activeDirectoryUserName,
+                                                                    activeDirectoryPassword
+                                                                  );
 
       // invalid search if userName is null
       if (userName == null) {
@@ -1004,11 +1002,10 @@ internal class AuthFBAUtil : Page
     try
     {
       // bind to node in directory
-      DirectoryEntry activeDirectorybindEntry = new DirectoryEntry();
-      activeDirectorybindEntry = bindToObjectByPath(  activeDirectoryBindPath,
-                                                      activeDirectoryUserName,
-                                                      activeDirectoryPassword
-                                                   );
+      DirectoryEntry activeDirectorybindEntry = bindToObjectByPath(  activeDirectoryBindPath,
+                                                                     activeDirectoryUserName,
+                                                                     activeDirectoryPassword
+                                                                  );
 
       // initialize the search object
       DirectorySearcher adSearcher = new DirectorySearcher(activeDirectorybindEntry);
@@ -1094,8 +1091,7 @@ internal class AuthFBAUtil : Page
   public void parseDomainUsername(string domainUserName, out string domain, out string user)
   {
     char[] domainUsernameDelimiter = {'\\'};
-    String[] parts = new String[domainUserName.Split(domainUsernameDelimiter).Length];
-    parts = domainUserName.Split(domainUsernameDelimiter);
+    String[] parts = domainUserName.Split(domainUsernameDelimiter);
     domain = parts[0];
     user = parts[1];
   }

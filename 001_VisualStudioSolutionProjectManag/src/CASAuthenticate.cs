@@ -135,9 +135,7 @@ namespace edu.fensania.cyvetia.auth
 
             this.currentCASTicket = HttpContext.Current.Request.QueryString["ticket"];
             string exceptionMessage = null;
-            string netID = null;
-
-            netID = this.authFBAUtil.casAuthenticate(currentCASTicket);            
+            string netID = this.authFBAUtil.casAuthenticate(currentCASTicket);            
 
             if ((netID != null) && (!netID.Equals(string.Empty)))
             {

@@ -267,8 +267,7 @@ namespace edu.fensania.cyvetia.auth
        
         private void configureDefaultApplicationRoles()
         {
-            String roleName = null;
-            roleName = this.rm.GetString("Application_Role_Name_Admins");
+            String roleName = this.rm.GetString("Application_Role_Name_Admins");
             if (!this.fbaRoleProvider.RoleExists(roleName))
             {
                 this.fbaRoleProvider.CreateRole(roleName);
@@ -285,8 +284,7 @@ namespace edu.fensania.cyvetia.auth
         {
             Char[] splitter = { ',' };
             String roleNames = ConfigurationManager.AppSettings[this.rm.GetString("Configuration_Name_FBA_Role_Names")];
-            String[] roleNamesArray = new String[roleNames.Split(splitter).Length];
-            roleNamesArray = roleNames.Split(splitter);
+            String[] roleNamesArray = roleNames.Split(splitter);
             foreach (String roleName in roleNamesArray)
             {
                 if (!this.fbaRoleProvider.RoleExists(roleName))
