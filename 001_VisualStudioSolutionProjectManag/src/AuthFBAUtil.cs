@@ -886,7 +886,7 @@ internal class AuthFBAUtil : Page
    )
   {
     // .net returns an exception if the parameter user provider key isn't a Guid type
-    if (((Guid) currentMembershipUserProviderKey).GetType() != typeof(System.Guid)) {
+    if (currentMembershipUserProviderKey.GetType() != typeof(System.Guid)) {
       throw new Exception ( "Error while attempting to create new membership user: "
                           + "Invalid membership user provider key."
                           );
