@@ -164,34 +164,32 @@ namespace edu.fensania.cyvetia.auth.aspnet
             this.LoginTypeSelectionsTable.Rows.Add(tempTableRow);
             this.LoginTypeSelectionPanel.Controls.Add(this.LoginTypeSelectionsTable);
 
+            string sessionArgumentAuthenticationMethod = (string)Session[this.rm.GetString("Session_Variable_Name_Current_Authentication_Method_ID")];
+            this.currentApplicationCommand = (string)Session[this.rm.GetString("Session_Variable_Name_Current_Application_Command")];
+            if (sessionArgumentAuthenticationMethod != null && !sessionArgumentAuthenticationMethod.Equals(String.Empty))
             {
-                string sessionArgumentAuthenticationMethod = (string)Session[this.rm.GetString("Session_Variable_Name_Current_Authentication_Method_ID")];
-                this.currentApplicationCommand = (string)Session[this.rm.GetString("Session_Variable_Name_Current_Application_Command")];
-                if (sessionArgumentAuthenticationMethod != null && !sessionArgumentAuthenticationMethod.Equals(String.Empty))
+                Session.Add(this.rm.GetString("Session_Variable_Name_Last_Authentication_Method_ID"), sessionArgumentAuthenticationMethod);
+                foreach (IAuthenticate currentIAuthenticate in this.iAuthenticateCollection)
                 {
-                    Session.Add(this.rm.GetString("Session_Variable_Name_Last_Authentication_Method_ID"), sessionArgumentAuthenticationMethod);
-                    foreach (IAuthenticate currentIAuthenticate in this.iAuthenticateCollection)
+                    if (sessionArgumentAuthenticationMethod == currentIAuthenticate.configurationProperties[this.rm.GetString("Application_Config_Property_Name_ID")])
                     {
-                        if (sessionArgumentAuthenticationMethod == currentIAuthenticate.configurationProperties[this.rm.GetString("Application_Config_Property_Name_ID")])
-                        {
-                            this.initializeLoginForm(currentIAuthenticate);
+                        this.initializeLoginForm(currentIAuthenticate);
 
-                            currentIAuthenticate.pageControls = this.pageControls;
-                            if (this.currentApplicationCommand == this.rm.GetString("Application_Command_Name_Login_Request"))
-                            {
-                                this.authenticateUser(currentIAuthenticate);
-                            }
-                            else
-                            {
-                                this.displayAuthenticationMethods();
-                            }
+                        currentIAuthenticate.pageControls = this.pageControls;
+                        if (this.currentApplicationCommand == this.rm.GetString("Application_Command_Name_Login_Request"))
+                        {
+                            this.authenticateUser(currentIAuthenticate);
+                        }
+                        else
+                        {
+                            this.displayAuthenticationMethods();
                         }
                     }
                 }
-                else
-                {
-                    displayAuthenticationMethods();
-                }
+            }
+            else
+            {
+                displayAuthenticationMethods();
             }
 
         }
